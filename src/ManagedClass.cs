@@ -122,9 +122,8 @@ namespace LorleRel
                 byte[] buffer = new byte[4096];
                 int bytesRead;
                 Int64 lReaded = 0;
-                // File.OpenWrite writes from the start without truncating, so an older, longer
-                // file keeps its tail.
-                using (Stream localStream = File.OpenWrite(sDesfile))
+                // File.Create truncates, so nothing of an older, longer file is left behind.
+                using (Stream localStream = File.Create(sDesfile))
                 {
                     // The final pass writes zero bytes and adds nothing, so lReaded equals the
                     // bytes received.
