@@ -15,7 +15,7 @@ public static class Site
         Thread.Sleep(Timeout.Infinite);
     }
 
-    public static HttpListener Start(string folder, int port)
+    public static void Start(string folder, int port)
     {
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -28,7 +28,6 @@ public static class Site
                 _ = Task.Run(() => Serve(context, folder));
             }
         });
-        return listener;
     }
 
     static void Serve(HttpListenerContext context, string folder)
