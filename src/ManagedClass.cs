@@ -109,7 +109,7 @@ namespace LorleRel
                 }
 
                 // get the stream of the file and download the file.
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 Stream remoteStream = response.GetResponseStream();
                 Int64 lenFile = response.ContentLength;
                 // Operation 3 returns before any file is opened, so sDesfile is not used.
@@ -156,7 +156,7 @@ namespace LorleRel
             // sThread is empty. Exceptions are not caught here and reach the caller.
             StringBuilder sBuilderURL, sBuilderFilename;
             Int64  lLen = 0, lEnd = 0, lReaded = 0, lStart = 0, lFilesize = 0;
-            StreamWriter sw = File.AppendText(slogfilename);
+            using StreamWriter sw = File.AppendText(slogfilename);
             sw.Write("c#001 - " + sInifile + "\r\n");
             sw.Write("c#002 - " + sSection + "\r\n");
 
@@ -186,16 +186,16 @@ namespace LorleRel
             }
 
             int sUseSetCntTimeoutTime = 45000;
-            IntPtr rint = (IntPtr)sUseSetCntTimeoutTime;
-            InternetSetOption(IntPtr.Zero, 6, rint, Marshal.SizeOf(rint));
+            IntPtr rint = (IntPtr)(&sUseSetCntTimeoutTime);
+            InternetSetOption(IntPtr.Zero, 6, rint, sizeof(int));
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(sBuilderURL.ToString());
             request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64; rv:10.0.2) Gecko/20100101 Firefox/10.0.2";
             request.Credentials = new NetworkCredential("username", "password", "domain");
 
             // get file if the sThread isn't NULL, then get the filesize.      
-            if (!sThread.Equals("")) { request.AddRange(Convert.ToInt32(lStart + lReaded)); }
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            if (!sThread.Equals("")) { request.AddRange(lStart + lReaded); }
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             Stream remoteStream = response.GetResponseStream();
             // For a ranged request this is the length of the remaining part, and it is what the
             // download path returns. Without a Content-Length header it is -1.
@@ -264,6 +264,7 @@ namespace LorleRel
                     // Writes the updated fields back into the shared buffer in the order
                     // lLen,lStart,lEnd,lReaded,lFilesize, so the caller can read progress.
                     Marshal.Copy(chTransStr, 0, iPtrTransStr, sTransStr.Length);
+                    sTransData[sTransStr.Length] = '\0';
                     sTransStr = new string(pExit);
                     // Stops when the exit buffer reads exactly "1", or when the range is complete.
                     if (sTransStr == "1" || lReaded >= lEnd) { break; }

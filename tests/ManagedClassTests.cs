@@ -78,10 +78,10 @@ public unsafe class ManagedClassTests
     }
 
     // Download1TaskOrGetLength reads the URL and the target file from [task] of an ini file.
-    static string Ini(string file)
+    static string Ini(string file, string url = null)
     {
         string ini = Temp(file + ".ini");
-        File.WriteAllText(ini, $"[task]\ndlurl={Url}\nfilename={Temp(file)}\n");
+        File.WriteAllText(ini, $"[task]\ndlurl={url ?? Url}\nfilename={Temp(file)}\n");
         return ini;
     }
 
@@ -124,6 +124,20 @@ public unsafe class ManagedClassTests
     }
 
     [Fact]
+    public void TaskResumesBeyondTwoGigabytes()
+    {
+        long start = 1L << 31;
+        using (var source = File.Create(Temp("big-source.bin"))) { source.Seek(start, SeekOrigin.Begin); source.Write(Data); }
+        using (var target = File.Create(Temp("big.bin"))) target.SetLength(start + Data.Length);
+        RunTask(Ini("big.bin", Url.Replace("data.bin", "big-source.bin")), Buffer($"{Data.Length},{start},{Data.Length},0,{start + Data.Length}"), Buffer("0"));
+        using var result = File.OpenRead(Temp("big.bin"));
+        result.Seek(start, SeekOrigin.Begin);
+        var tail = new byte[Data.Length];
+        result.ReadExactly(tail);
+        Assert.Equal(Data, tail);
+    }
+
+    [Fact]
     public void ExitStopsTaskAfterFirstChunk()
     {
         string ini = Ini("exit.bin");
@@ -150,8 +164,11 @@ public unsafe class ManagedClassTests
     }
 
     [Fact]
-    public void MissingTargetFileThrows()
+    public void FailuresThrowAndKeepTheLog()
     {
         Assert.Throws<FileNotFoundException>(() => RunTask(Ini("absent.bin"), Buffer("10,0,10,0,10"), Buffer("0")));
+        string ini = Ini("gone.bin", Url.Replace("data.bin", "gone.bin"));
+        Assert.Throws<WebException>(() => RunTask(ini, Buffer("10,0,10,0,10"), Buffer("0")));
+        Assert.Contains("c#004 - " + Temp("gone.bin"), File.ReadAllText(ini + ".log"));
     }
 }
