@@ -163,7 +163,6 @@ namespace LorleRel
             // for operate the ini file
             sBuilderURL = new StringBuilder(1000);
             sBuilderFilename = new StringBuilder(200);
-            StringBuilder sBuilder100 = new StringBuilder(100);
             GetPrivateProfileString(sSection, "dlurl", "", sBuilderURL, 1000, sInifile);
             GetPrivateProfileString(sSection, "filename", "", sBuilderFilename, 200, sInifile);
             sw.Write("c#003 - " + sBuilderURL + "\r\n");
