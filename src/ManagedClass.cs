@@ -184,9 +184,8 @@ namespace LorleRel
                 lFilesize = Convert.ToInt64(sArrTransData[4]);
             }
 
-            int sUseSetCntTimeoutTime = 45000;
-            IntPtr rint = (IntPtr)(&sUseSetCntTimeoutTime);
-            InternetSetOption(IntPtr.Zero, 6, rint, sizeof(int));
+            int iConnectTimeout = 45000;
+            InternetSetOption(IntPtr.Zero, 6, (IntPtr)(&iConnectTimeout), sizeof(int));
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(sBuilderURL.ToString());
             request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64; rv:10.0.2) Gecko/20100101 Firefox/10.0.2";
