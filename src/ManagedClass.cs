@@ -169,14 +169,14 @@ namespace LorleRel
             sw.Write("c#004 - " + sBuilderFilename + "\r\n");
 
             // For transdata
-            string spRet = ",";
+            string sSeparator = ",";
             string sTransStr = new string(sTransData);
             // An empty sThread means size-only mode, and the transfer data is not parsed.
             if (!sThread.Equals("")) // download.
             {
                 // Fields are lLen,lStart,lEnd,lReaded,lFilesize. A missing field or non-numeric
                 // text throws.
-                string[] sArrTransData = Regex.Split(sTransStr, spRet, RegexOptions.IgnoreCase);
+                string[] sArrTransData = Regex.Split(sTransStr, sSeparator, RegexOptions.IgnoreCase);
                 lLen = Convert.ToInt64(sArrTransData[0]);
                 lEnd = Convert.ToInt64(sArrTransData[2]);
                 lReaded = Convert.ToInt64(sArrTransData[3]);
@@ -231,7 +231,7 @@ namespace LorleRel
                 {
                     // get the transdata.
                     sTransStr = new string(sTransData);
-                    string[] sArrTransData = Regex.Split(sTransStr, spRet, RegexOptions.IgnoreCase);
+                    string[] sArrTransData = Regex.Split(sTransStr, sSeparator, RegexOptions.IgnoreCase);
                     lEnd = Convert.ToInt64(sArrTransData[2]);
                     if (lEnd == 0)
                     {
@@ -242,7 +242,7 @@ namespace LorleRel
                     // 200 ms and carries on only when another party writes a non-zero end.
                     while (lEnd == 0) {
                         sTransStr = new string(sTransData);
-                        sArrTransData = Regex.Split(sTransStr, spRet, RegexOptions.IgnoreCase);
+                        sArrTransData = Regex.Split(sTransStr, sSeparator, RegexOptions.IgnoreCase);
                         lEnd = Convert.ToInt64(sArrTransData[2]);
                         if (lEnd == 0) {
                             System.Threading.Thread.Sleep(200);
